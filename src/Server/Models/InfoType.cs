@@ -1,0 +1,11 @@
+namespace SeltezoYoutubeDownloader.Server.Models
+{
+    public enum InfoType
+    {
+        Video,
+        Playlist,
+        Channel,
+        User,
+        ClosedCaptions
+    }
+}

@@ -1,0 +1,8 @@
+namespace SeltezoYoutubeDownloader.Server.Models
+{
+    public class SavedVideo
+    {
+        public string Id { get; set; }
+        public string Title { get; set; }
+    }
+}
