@@ -10,7 +10,6 @@ using SeltezoYoutubeDownloader.Server.Models;
 using YoutubeExplode.Channels;
 using YoutubeExplode.Playlists;
 using YoutubeExplode.Videos;
-using static youtube_downloader.Server.Functions.Downloader.DL;
 using System.Web;
 using youtube_downloader.Server.Models;
 using Request = System.Net.HttpListenerRequest;
@@ -35,7 +34,7 @@ namespace youtube_downloader
             });
             h.Start();
             
-            webSitePath = GetPath(true, "WebSite");
+            webSitePath = youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, "WebSite");
 
             Route.Before += Route_Before;
 
@@ -211,14 +210,14 @@ namespace youtube_downloader
         public static void SearchOnly(Request rq, Response rp, Dictionary<string,string> args)
         {
             var text = HttpUtility.UrlDecode(args["text"]);
-            var results = JsonConvert.SerializeObject(youtube_downloader.Server.Functions.Downloader.Search(text, false));
+            var results = JsonConvert.SerializeObject(youtube_downloader.Server.Functions.Downloader.Search(text, false).Result);
             rp.AsText(results, "application/json");
         }
 
         public static void Search(Request rq, Response rp, Dictionary<string,string> args)
         {
             var text = HttpUtility.UrlDecode(args["text"]);
-            var results = JsonConvert.SerializeObject(youtube_downloader.Server.Functions.Downloader.Search(text, true));
+            var results = JsonConvert.SerializeObject(youtube_downloader.Server.Functions.Downloader.Search(text, true).Result);
             rp.AsText(results, "application/json");
         }
 

@@ -10,6 +10,7 @@ using CookiesTxt;
 using Dasync.Collections;
 using Newtonsoft.Json;
 using SSE;
+using SeltezoYoutubeDownloader.Server.Functions;
 using SeltezoYoutubeDownloader.Server.Models;
 using YoutubeExplode;
 using YoutubeExplode.Common;
@@ -17,6 +18,7 @@ using YoutubeExplode.Search;
 using YoutubeExplode.Videos.ClosedCaptions;
 using YoutubeExplode.Videos.Streams;
 using youtube_downloader.Server.Models;
+using Resolution = SeltezoYoutubeDownloader.Server.Models.Resolution;
 
 namespace youtube_downloader.Server.Functions
 {
