@@ -41,8 +41,8 @@ namespace SimpleHttp
                     break;
                 var headers = Encoding.UTF8.GetString(data, partStart, headerEnd);
                 var content = data[(partStart + headerEnd + 4)..(partStart + next)];
-                var name = Regex.Match(headers, "(?<!file)name=\"([^\"]*)\"").Groups[1].Value;
-                var fileName = Regex.Match(headers, "filename=\"([^\"]*)\"");
+                var name = Regex.Match(headers, "\\bname=\"?([^\";\r\n]*)").Groups[1].Value;
+                var fileName = Regex.Match(headers, "\\bfilename=\"?([^\";\r\n]*)");
                 if (fileName.Success)
                     files[name] = new HttpFile(fileName.Groups[1].Value, content);
                 else
