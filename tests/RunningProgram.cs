@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace tests
+{
+    // The built program, started on a free loopback port in a fresh working folder whose loc.txt names a fresh storage
+    // folder holding WebSite/; the working folder's config/cookies.txt holds one cookie for 127.0.0.1.
+    public class RunningProgram : IDisposable
+    {
+        private readonly Process process;
+        private readonly StringBuilder output = new StringBuilder();
+        private readonly string work = Directory.CreateTempSubdirectory("yd-work").FullName;
+
+        public RunningProgram()
+        {
+            Storage = Directory.CreateTempSubdirectory("yd-storage").FullName;
+            File.WriteAllText(Path.Combine(work, "loc.txt"), Storage);
+            Directory.CreateDirectory(Path.Combine(work, "config"));
+            File.WriteAllText(Path.Combine(work, "config", "cookies.txt"), "# cookies\n127.0.0.1\tFALSE\t/\tFALSE\t0\tsession\tfromcookiestxt\n");
+            Directory.CreateDirectory(Path.Combine(Storage, "WebSite"));
+            foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "WebSite")))
+                File.Copy(file, Path.Combine(Storage, "WebSite", Path.GetFileName(file)));
+            Port = FreePort();
+            var info = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "youtube-downloader.dll"));
+            info.ArgumentList.Add($"http://127.0.0.1:{Port}/");
+            process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            Client = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
+            WaitFor(() => Client.GetAsync("/").Result.IsSuccessStatusCode);
+        }
+
+        public HttpClient Client { get; }
+
+        public int Port { get; }
+
+        public string Storage { get; }
+
+        public string Output
+        {
+            get { lock (output) return output.ToString(); }
+        }
+
+        public string Get(string path)
+        {
+            return Client.GetStringAsync(path).Result;
+        }
+
+        public string StoragePath(params string[] parts)
+        {
+            return Path.Combine(Storage, Path.Combine(parts));
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static void WaitFor(Func<bool> condition, int seconds = 90)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                try
+                {
+                    if (condition())
+                        return;
+                }
+                catch (Exception) when (watch.Elapsed.TotalSeconds < seconds)
+                {
+                }
+                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out waiting");
+                Thread.Sleep(200);
+            }
+        }
+
+        public void Dispose()
+        {
+            process.Kill(true);
+            process.WaitForExit();
+            Directory.Delete(work, true);
+            Directory.Delete(Storage, true);
+        }
+    }
+}
