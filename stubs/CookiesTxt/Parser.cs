@@ -19,7 +19,8 @@ namespace CookiesTxt
                 var fields = line.Split('\t');
                 if (line.Length == 0 || line.StartsWith("#") || fields.Length < 7)
                     continue;
-                var cookie = new Cookie(fields[5], fields[6], fields[2], fields[0])
+                var domain = fields[1] == "TRUE" && !fields[0].StartsWith(".") ? "." + fields[0] : fields[0];
+                var cookie = new Cookie(fields[5], fields[6], fields[2], domain)
                 {
                     Secure = fields[3].Equals("TRUE", StringComparison.OrdinalIgnoreCase),
                     HttpOnly = httpOnly,
