@@ -118,7 +118,10 @@ namespace tests
         {
             program.Get($"/api/{only}/{id}");
             WaitForFiles("Info", videos);
+            program.Get("/api/AddVideo/zzzzzzzzzzz");
+            RunningProgram.WaitFor(() => program.Output.Contains("Video 'zzzzzzzzzzz' is not available"));
             Assert.Empty(QueuedIds());
+            Assert.DoesNotContain("Download: ", program.Output);
             program.Get($"/api/{download}/{id}");
             WaitForFiles(folder, videos);
         }
