@@ -25,9 +25,14 @@ namespace tests
             program.Dispose();
         }
 
+        private string StoredFile(string folder, string id)
+        {
+            return program.StoragePath(folder, id + (folder == "Info" ? ".json" : ".mp4"));
+        }
+
         private void WaitForFiles(string folder, params string[] ids)
         {
-            RunningProgram.WaitFor(() => ids.All(id => File.Exists(program.StoragePath(folder, id + (folder == "Info" ? ".json" : ".mp4")))));
+            RunningProgram.WaitFor(() => ids.All(id => File.Exists(StoredFile(folder, id))));
         }
 
         private string[] QueuedIds()
@@ -77,7 +82,7 @@ namespace tests
             RunningProgram.WaitFor(() => program.Output.Contains("Video 'zzzzzzzzzzz' is not available"));
             program.Get($"/api/AddVideoInfo/{Comet}");
             RunningProgram.WaitFor(() => File.Exists(program.StoragePath("Thumbnails", "320x180", Comet + ".jpg")));
-            Assert.Equal("Comet Over The Desert", JsonConvert.DeserializeObject<SavedVideo>(File.ReadAllText(program.StoragePath("Info", Comet + ".json"))).Title);
+            Assert.Equal("Comet Over The Desert", JsonConvert.DeserializeObject<SavedVideo>(File.ReadAllText(StoredFile("Info", Comet))).Title);
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(program.StoragePath("Thumbnails", "480x360", Comet + ".jpg")).Take(2));
         }
 
@@ -90,7 +95,7 @@ namespace tests
             WaitForFiles("NotConverted", Drum);
             WaitForFiles("Converted", Drum);
             WaitForFiles("Audio", Drum);
-            Assert.True(new FileInfo(program.StoragePath("Converted", Drum + ".mp4")).Length > new FileInfo(program.StoragePath("Converted", Drum + "-vidonly.bkp")).Length);
+            Assert.True(new FileInfo(StoredFile("Converted", Drum)).Length > new FileInfo(program.StoragePath("Converted", Drum + "-vidonly.bkp")).Length);
         }
 
         [Fact]
@@ -171,7 +176,7 @@ namespace tests
             Assert.True(read.Wait(TimeSpan.FromSeconds(90)));
             Assert.Contains($"event: start_dl_vid\ndata: {{\"Progress\":0,\"ProgressRaw\":0.0,\"Saved\":{{\"Id\":\"{Lake}\"", read.Result);
             RunningProgram.WaitFor(() => JsonConvert.DeserializeObject<VideoDownloadProgress>(program.Get("/api/Progress")) is { Progress: 100, Saved.Id: Lake } p
-                && p.Length == new FileInfo(program.StoragePath("NotConverted", Lake + ".mp4")).Length);
+                && p.Length == new FileInfo(StoredFile("NotConverted", Lake)).Length);
         }
 
         [Fact]
@@ -195,7 +200,7 @@ namespace tests
             foreach (var (folder, text) in new[] { ("Info", "{\"Id\":\"Tt1Tt1Tt1Tt\",\"Title\":\"Fancy Café\"}"), ("NotConverted", "video"), ("Audio", "audio") })
             {
                 Directory.CreateDirectory(program.StoragePath(folder));
-                File.WriteAllText(program.StoragePath(folder, id + (folder == "Info" ? ".json" : ".mp4")), text);
+                File.WriteAllText(StoredFile(folder, id), text);
             }
             var response = program.Client.GetAsync($"/api/Storage/Video/{id}").Result;
             Assert.Equal("Fancy Caf.mp4", response.Content.Headers.ContentDisposition.FileName);
