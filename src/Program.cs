@@ -278,7 +278,7 @@ namespace youtube_downloader
 
         public static void StorageGetDirectories(Request rq, Response rp, Dictionary<string,string> args)
         {
-            var path = youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, args["Path"]);
+            var path = CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, args["Path"]);
            
 
             if (Directory.Exists(path))
@@ -294,7 +294,7 @@ namespace youtube_downloader
         }
         public static void StorageGetFiles(Request rq, Response rp, Dictionary<string, string> args)
         {
-            var path = youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, args["Path"]);
+            var path = CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, args["Path"]);
             if (Directory.Exists(path))
             {
                 var files = JsonConvert.SerializeObject(Directory.EnumerateFiles(path).Select(o => Path.GetFileName(o)));
@@ -308,25 +308,25 @@ namespace youtube_downloader
         }
         public static void StorageDirectoryExists(Request rq, Response rp, Dictionary<string, string> args)
         {
-            var path = youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, args["Path"]);
+            var path = CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, args["Path"]);
             var exists = Directory.Exists(path) ? "true" : "false";
             rp.AsText(exists, "text/plain");
         }
         public static void StorageFileExists(Request rq, Response rp, Dictionary<string, string> args)
         {
-            var path = youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, args["Path"]);
+            var path = CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, args["Path"]);
             var exists = File.Exists(path) ? "true" : "false";
             rp.AsText(exists, "text/plain");
         }
         public static void StorageFile(Request rq, Response rp, Dictionary<string, string> args)
         {
-            if (args["Path"].StartsWith("config/"))
+            var path = CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, args["Path"]);
+            if (path == null || path.StartsWith(CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, "config") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 rp.AsText("Access denied", "text/html");
             }
             else
             {
-                var path = youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, args["Path"]);
                 rp.AsFile(rq, path);
             }
         }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -191,6 +190,11 @@ namespace tests
             Assert.Equal("false", program.Get("/api/Storage/FileExists/Notes/b.txt"));
             Assert.Equal("note", program.Get("/api/Storage/File/Notes/a.txt"));
             Assert.Equal("Access denied", program.Get("/api/Storage/File/config/cookies.txt"));
+            Directory.CreateDirectory(program.StoragePath("config"));
+            File.WriteAllText(program.StoragePath("config", "cookies.txt"), "stored cookie");
+            foreach (var path in new[] { "./config/cookies.txt", $"../{Path.GetFileName(program.Work)}/config/cookies.txt" })
+                Assert.EndsWith("\r\n\r\nAccess denied", program.RawGet("/api/Storage/File/" + path));
+            Assert.EndsWith("[]", program.RawGet($"/api/Storage/GetFiles/../{Path.GetFileName(program.Work)}/config"));
         }
 
         [Fact]
@@ -223,9 +227,7 @@ namespace tests
             Assert.Equal(HttpStatusCode.BadRequest, program.Client.PostAsync("/api/upload/", escape).Result.StatusCode);
             Assert.False(File.Exists(program.StoragePath("escape.html")));
             File.WriteAllText(program.StoragePath("secret.txt"), "secret");
-            using var tcp = new TcpClient("127.0.0.1", program.Port);
-            tcp.GetStream().Write(Encoding.ASCII.GetBytes($"GET /../secret.txt HTTP/1.1\r\nHost: 127.0.0.1:{program.Port}\r\nConnection: close\r\n\r\n"));
-            Assert.StartsWith("HTTP/1.1 404", new StreamReader(tcp.GetStream()).ReadToEnd());
+            Assert.StartsWith("HTTP/1.1 404", program.RawGet("/../secret.txt"));
         }
     }
 }

@@ -18,19 +18,18 @@ namespace tests
     {
         private readonly Process process;
         private readonly StringBuilder output = new StringBuilder();
-        private readonly string work = Directory.CreateTempSubdirectory("yd-work").FullName;
 
         public RunningProgram()
         {
             Storage = Directory.CreateTempSubdirectory("yd-storage").FullName;
-            File.WriteAllText(Path.Combine(work, "loc.txt"), Storage);
-            Directory.CreateDirectory(Path.Combine(work, "config"));
-            File.WriteAllText(Path.Combine(work, "config", "cookies.txt"), "# cookies\n127.0.0.1\tFALSE\t/\tFALSE\t0\tsession\tfromcookiestxt\n");
+            File.WriteAllText(Path.Combine(Work, "loc.txt"), Storage);
+            Directory.CreateDirectory(Path.Combine(Work, "config"));
+            File.WriteAllText(Path.Combine(Work, "config", "cookies.txt"), "# cookies\n127.0.0.1\tFALSE\t/\tFALSE\t0\tsession\tfromcookiestxt\n");
             Directory.CreateDirectory(Path.Combine(Storage, "WebSite"));
             foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "WebSite")))
                 File.Copy(file, Path.Combine(Storage, "WebSite", Path.GetFileName(file)));
             Port = FreePort();
-            var info = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true };
+            var info = new ProcessStartInfo("dotnet") { WorkingDirectory = Work, RedirectStandardOutput = true };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "youtube-downloader.dll"));
             info.ArgumentList.Add($"http://127.0.0.1:{Port}/");
             process = Process.Start(info);
@@ -46,6 +45,8 @@ namespace tests
 
         public string Storage { get; }
 
+        public string Work { get; } = Directory.CreateTempSubdirectory("yd-work").FullName;
+
         public string Output
         {
             get { lock (output) return output.ToString(); }
@@ -54,6 +55,14 @@ namespace tests
         public string Get(string path)
         {
             return Client.GetStringAsync(path).Result;
+        }
+
+        // A GET sent as written, without the client's folding of dot segments.
+        public string RawGet(string path)
+        {
+            using var tcp = new TcpClient("127.0.0.1", Port);
+            tcp.GetStream().Write(Encoding.ASCII.GetBytes($"GET {path} HTTP/1.1\r\nHost: 127.0.0.1:{Port}\r\nConnection: close\r\n\r\n"));
+            return new StreamReader(tcp.GetStream()).ReadToEnd();
         }
 
         public string StoragePath(params string[] parts)
@@ -92,7 +101,7 @@ namespace tests
         {
             process.Kill(true);
             process.WaitForExit();
-            Directory.Delete(work, true);
+            Directory.Delete(Work, true);
             Directory.Delete(Storage, true);
         }
     }
