@@ -59,6 +59,7 @@ namespace youtube_downloader.Server.Functions
         public static void SendProgress()
         {
             if (WAITS++ < NUM_WAITS) return;
+            WAITS = 0;
             ServerSentEventItem.PushEvent("progress", P);
         }
         internal static string GetQueue()
@@ -308,7 +309,7 @@ namespace youtube_downloader.Server.Functions
         {
             if (System.IO.File.Exists("loc.txt"))
             {
-                string s = System.IO.File.ReadAllText("loc.txt");
+                string s = System.IO.File.ReadAllText("loc.txt").TrimEnd('\r', '\n');
                 try
                 {
                     System.IO.Directory.CreateDirectory(s);
@@ -329,10 +330,11 @@ namespace youtube_downloader.Server.Functions
 
         void _DownloadVideos(SavedVideoObject[] items)
         {
+            int n = 0;
             lock (Queue)
                 foreach (var item in items)
                 {
-                    Queue.Insert(0, item);
+                    Queue.Insert(n++, item);
                 }
         }
 
@@ -345,8 +347,8 @@ namespace youtube_downloader.Server.Functions
             }
             else
             {
-                i++;
                 nameDest= System.IO.Path.Combine(System.IO.Path.GetDirectoryName(nameSrc), System.IO.Path.GetFileNameWithoutExtension(nameSrc) + $" ({i})" + System.IO.Path.GetExtension(nameSrc));
+                i++;
                 return System.IO.File.Exists(nameDest);
             }
         }
@@ -514,7 +516,7 @@ namespace youtube_downloader.Server.Functions
                                         }
                                         System.IO.File.Move(audioTempFile, audioTempFile2);
                                     }
-                                    IProgress<double> vd = prog.Video;
+                                    IProgress<double> vd = prog.Audio;
                                     vd.Report(1);
                                     ffmpeg.mux(videoOnlyFile, audioTempFile2, audioTempMuxed);
                                     System.IO.File.Move(audioTempMuxed, vidTempMuxed);
@@ -631,8 +633,8 @@ namespace youtube_downloader.Server.Functions
                 var path = GetPath(true, "Thumbnails", w.ToString() + "x" + h.ToString(), id + ".jpg");
                 if (!System.IO.File.Exists(path))
                 {
-                    using (var fs = System.IO.File.Create(path))
                     using (var t = Http.GetStreamAsync(tnail).GetAwaiter().GetResult())
+                    using (var fs = System.IO.File.Create(path))
                     {
                         t.CopyTo(fs);
                     }
@@ -693,7 +695,7 @@ namespace youtube_downloader.Server.Functions
                         Kind = InfoType.Channel
                     }); }, default);
             }
-            catch (Exception ex) { _ = ex; }
+            catch (Exception ex) { Console.WriteLine(ex.Message); }
 
             return media;
         }
