@@ -320,8 +320,9 @@ namespace youtube_downloader
         }
         public static void StorageFile(Request rq, Response rp, Dictionary<string, string> args)
         {
-            var path = CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, args["Path"]);
-            if (path == null || path.StartsWith(CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, "config") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            var storage = youtube_downloader.Server.Functions.Downloader.DL.StorageLocation;
+            var path = CombineWithinBase(storage, args["Path"]);
+            if (path == null || path.StartsWith(CombineWithinBase(storage, "config") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 rp.AsText("Access denied", "text/html");
             }
