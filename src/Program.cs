@@ -11,6 +11,7 @@ using YoutubeExplode.Channels;
 using YoutubeExplode.Playlists;
 using YoutubeExplode.Videos;
 using System.Web;
+using youtube_downloader.Server.Functions;
 using youtube_downloader.Server.Models;
 using Request = System.Net.HttpListenerRequest;
 using Response = System.Net.HttpListenerResponse;
@@ -25,16 +26,16 @@ namespace youtube_downloader
             
             var c = new Thread(() =>
             {
-                youtube_downloader.Server.Functions.Downloader.DL.DownloadThread().GetAwaiter().GetResult();
+                Downloader.DL.DownloadThread().GetAwaiter().GetResult();
             });
             c.Start();
             var h = new Thread(() =>
             {
-                youtube_downloader.Server.Functions.Downloader.DL.ListenForQueueItem().GetAwaiter().GetResult();
+                Downloader.DL.ListenForQueueItem().GetAwaiter().GetResult();
             });
             h.Start();
             
-            webSitePath = youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, "WebSite");
+            webSitePath = Downloader.DL.GetPath(true, "WebSite");
 
             Route.Before += Route_Before;
 
@@ -132,7 +133,7 @@ namespace youtube_downloader
                 using (var t = new StreamReader(file.Value))
                 {
                     var list = JsonConvert.DeserializeObject<List<IDResolutionTypeTriplet>>(t.ReadToEnd());
-                    youtube_downloader.Server.Functions.Downloader.DownloadItems(list);
+                    Downloader.DownloadItems(list);
                     response.Redirect("/");
                 }
             }
@@ -140,48 +141,48 @@ namespace youtube_downloader
 
         public static void AddFile(Request request, Response response, Dictionary<string, string> arguments)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadFile(arguments["Url"]);
+            Downloader.DownloadFile(arguments["Url"]);
         }
 
         public static void AddCaptions(Request request, Response response, Dictionary<string, string> arguments)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadCaptions(arguments["Id"]);
+            Downloader.DownloadCaptions(arguments["Id"]);
         }
 
         public static void AddVideoInfo(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadVideoInfo(HttpUtility.UrlDecode(args["Id"]), Resolution.NoConvert);
+            Downloader.DownloadVideoInfo(HttpUtility.UrlDecode(args["Id"]), Resolution.NoConvert);
             rp.AsRedirect("/");
         }
 
         public static void AddVideo(Request rq, Response rp, Dictionary<string, string> args)
         {
-           youtube_downloader.Server.Functions.Downloader.DownloadVideo(HttpUtility.UrlDecode(args["Id"]));
+           Downloader.DownloadVideo(HttpUtility.UrlDecode(args["Id"]));
             rp.AsRedirect("/");
         }
 
         public static void AddVideoRes(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadVideo(HttpUtility.UrlDecode(args["Id"]), (Resolution)int.Parse(args["R"]));
+            Downloader.DownloadVideo(HttpUtility.UrlDecode(args["Id"]), (Resolution)int.Parse(args["R"]));
             rp.AsRedirect("/");
         }
 
         public static void Redownload(Request rq, Response rp, Dictionary<string, string> args)
         {
-            foreach (var json in Directory.GetFiles(youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, "Info"), "*.json"))
+            foreach (var json in Directory.GetFiles(Downloader.DL.GetPath(true, "Info"), "*.json"))
             {
                 var id = Path.GetFileNameWithoutExtension(json);
-                youtube_downloader.Server.Functions.Downloader.DownloadVideo(id, Resolution.NoConvert);
+                Downloader.DownloadVideo(id, Resolution.NoConvert);
             }
             rp.AsRedirect("/");
         }
 
         public static void RedownloadRes(Request rq, Response rp, Dictionary<string, string> args)
         {
-            foreach (var json in Directory.GetFiles(youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, "Info"), "*.json"))
+            foreach (var json in Directory.GetFiles(Downloader.DL.GetPath(true, "Info"), "*.json"))
             {
                 var id = Path.GetFileNameWithoutExtension(json);
-                youtube_downloader.Server.Functions.Downloader.DownloadVideo(id, (Resolution)int.Parse(args["R"]));
+                Downloader.DownloadVideo(id, (Resolution)int.Parse(args["R"]));
             }
             rp.AsRedirect("/");
         }
@@ -193,92 +194,92 @@ namespace youtube_downloader
 
         public static void AddPlaylistOnly(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadPlaylistOnly(HttpUtility.UrlDecode(args["Id"]), Resolution.NoConvert);
+            Downloader.DownloadPlaylistOnly(HttpUtility.UrlDecode(args["Id"]), Resolution.NoConvert);
             rp.AsRedirect("/");
         }
         public static void AddPlaylist(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadPlaylist(HttpUtility.UrlDecode(args["Id"]));
+            Downloader.DownloadPlaylist(HttpUtility.UrlDecode(args["Id"]));
             rp.AsRedirect("/");
         }
         public static void AddPlaylistRes(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadPlaylist(HttpUtility.UrlDecode(args["Id"]), (Resolution)int.Parse(args["R"]));
+            Downloader.DownloadPlaylist(HttpUtility.UrlDecode(args["Id"]), (Resolution)int.Parse(args["R"]));
             rp.AsRedirect("/");
         }
 
         public static void SearchOnly(Request rq, Response rp, Dictionary<string,string> args)
         {
             var text = HttpUtility.UrlDecode(args["text"]);
-            var results = JsonConvert.SerializeObject(youtube_downloader.Server.Functions.Downloader.Search(text, false).Result);
+            var results = JsonConvert.SerializeObject(Downloader.Search(text, false).Result);
             rp.AsText(results, "application/json");
         }
 
         public static void Search(Request rq, Response rp, Dictionary<string,string> args)
         {
             var text = HttpUtility.UrlDecode(args["text"]);
-            var results = JsonConvert.SerializeObject(youtube_downloader.Server.Functions.Downloader.Search(text, true).Result);
+            var results = JsonConvert.SerializeObject(Downloader.Search(text, true).Result);
             rp.AsText(results, "application/json");
         }
 
         public static void AddChannelOnly(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadChannelOnly(HttpUtility.UrlDecode(args["Id"]));
+            Downloader.DownloadChannelOnly(HttpUtility.UrlDecode(args["Id"]));
             rp.AsRedirect("/");
         }
         public static void AddChannel(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadChannel(HttpUtility.UrlDecode(args["Id"]));
+            Downloader.DownloadChannel(HttpUtility.UrlDecode(args["Id"]));
             rp.AsRedirect("/");
         }
 
         public static void AddChannelRes(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadChannel(HttpUtility.UrlDecode(args["Id"]), (Resolution)int.Parse(args["R"]));
+            Downloader.DownloadChannel(HttpUtility.UrlDecode(args["Id"]), (Resolution)int.Parse(args["R"]));
             rp.AsRedirect("/");
         }
 
         public static void AddUserOnly(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadUserOnly(HttpUtility.UrlDecode(args["Id"]));
+            Downloader.DownloadUserOnly(HttpUtility.UrlDecode(args["Id"]));
             rp.AsRedirect("/");
         }
         public static void AddUser(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadUser(HttpUtility.UrlDecode(args["Id"]));
+            Downloader.DownloadUser(HttpUtility.UrlDecode(args["Id"]));
             rp.AsRedirect("/");
         }
         public static void AddUserRes(Request rq, Response rp, Dictionary<string, string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.DownloadUser(HttpUtility.UrlDecode(args["Id"]), (Resolution)int.Parse(args["R"]));
+            Downloader.DownloadUser(HttpUtility.UrlDecode(args["Id"]), (Resolution)int.Parse(args["R"]));
             rp.AsRedirect("/");
         }
 
         public static void QueueList(Request rq, Response rp, Dictionary<string,string> args)
         {
-            var queue = youtube_downloader.Server.Functions.Downloader.GetQueue();
+            var queue = Downloader.GetQueue();
             rp.AsText(queue, "application/json");
         }
 
         public static void QueueMove(Request rq, Response rp, Dictionary<string,string> args)
         {
-            youtube_downloader.Server.Functions.Downloader.ModQueue(args["To"], args["From"]);
+            Downloader.ModQueue(args["To"], args["From"]);
             rp.AsRedirect("/");
         }
         public static void QueueMove2(Request request, Response response, Dictionary<string, string> arguments)
         {
-            youtube_downloader.Server.Functions.Downloader.ModQueue2(arguments["To"], arguments["Id"]);
+            Downloader.ModQueue2(arguments["To"], arguments["Id"]);
             response.AsRedirect("/");
         }
         public static void VideoProgress(Request rq, Response rp, Dictionary<string,string> args)
         {
-            var vis = JsonConvert.SerializeObject(youtube_downloader.Server.Functions.Downloader.GetProgress());
+            var vis = JsonConvert.SerializeObject(Downloader.GetProgress());
             rp.AsText(vis, "application/json");
         }
 
         public static void StorageGetDirectories(Request rq, Response rp, Dictionary<string,string> args)
         {
-            var path = CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, args["Path"]);
+            var path = CombineWithinBase(Downloader.DL.StorageLocation, args["Path"]);
            
 
             if (Directory.Exists(path))
@@ -294,7 +295,7 @@ namespace youtube_downloader
         }
         public static void StorageGetFiles(Request rq, Response rp, Dictionary<string, string> args)
         {
-            var path = CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, args["Path"]);
+            var path = CombineWithinBase(Downloader.DL.StorageLocation, args["Path"]);
             if (Directory.Exists(path))
             {
                 var files = JsonConvert.SerializeObject(Directory.EnumerateFiles(path).Select(o => Path.GetFileName(o)));
@@ -308,19 +309,19 @@ namespace youtube_downloader
         }
         public static void StorageDirectoryExists(Request rq, Response rp, Dictionary<string, string> args)
         {
-            var path = CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, args["Path"]);
+            var path = CombineWithinBase(Downloader.DL.StorageLocation, args["Path"]);
             var exists = Directory.Exists(path) ? "true" : "false";
             rp.AsText(exists, "text/plain");
         }
         public static void StorageFileExists(Request rq, Response rp, Dictionary<string, string> args)
         {
-            var path = CombineWithinBase(youtube_downloader.Server.Functions.Downloader.DL.StorageLocation, args["Path"]);
+            var path = CombineWithinBase(Downloader.DL.StorageLocation, args["Path"]);
             var exists = File.Exists(path) ? "true" : "false";
             rp.AsText(exists, "text/plain");
         }
         public static void StorageFile(Request rq, Response rp, Dictionary<string, string> args)
         {
-            var storage = youtube_downloader.Server.Functions.Downloader.DL.StorageLocation;
+            var storage = Downloader.DL.StorageLocation;
             var path = CombineWithinBase(storage, args["Path"]);
             if (path == null || path.StartsWith(CombineWithinBase(storage, "config") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
@@ -336,7 +337,7 @@ namespace youtube_downloader
             var videoId = VideoId.TryParse(args["Id"]);
             if (videoId != null)
             {
-                var path = youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, "NotConverted", $"{videoId}.mp4");
+                var path = Downloader.DL.GetPath(true, "NotConverted", $"{videoId}.mp4");
                 rp.AddHeader("Content-Disposition", GetVideoContentDisposition(videoId.Value).ToString());
                 rp.AsFile(rq, path);
             }
@@ -362,7 +363,7 @@ namespace youtube_downloader
                     {
                         var resolution = new[] { "Converted", "NotConverted", "Audio" };
                         var v = resolution[result];
-                        var path = youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, v, $"{videoId}.mp4");
+                        var path = Downloader.DL.GetPath(true, v, $"{videoId}.mp4");
                         rp.AddHeader("Content-Disposition", GetVideoContentDisposition(videoId.Value).ToString());
                         rp.AsFile(rq, path);
                     }
@@ -393,7 +394,7 @@ namespace youtube_downloader
         public static string GetVideoName(string id)
         {
             var filename = id + ".mp4";
-            var infoPath = youtube_downloader.Server.Functions.Downloader.DL.GetPath(true, "Info", id + ".json");
+            var infoPath = Downloader.DL.GetPath(true, "Info", id + ".json");
             if (File.Exists(infoPath))
             {
                 var json = File.ReadAllText(infoPath);
