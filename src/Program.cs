@@ -24,16 +24,16 @@ namespace youtube_downloader
         static void Main(string[] arg)
         {
             
-            var c = new Thread(() =>
+            var downloadThread = new Thread(() =>
             {
                 Downloader.DL.DownloadThread().GetAwaiter().GetResult();
             });
-            c.Start();
-            var h = new Thread(() =>
+            downloadThread.Start();
+            var infoThread = new Thread(() =>
             {
                 Downloader.DL.ListenForQueueItem().GetAwaiter().GetResult();
             });
-            h.Start();
+            infoThread.Start();
             
             webSitePath = Downloader.DL.GetPath(true, "WebSite");
 
@@ -361,9 +361,8 @@ namespace youtube_downloader
                     }
                     else
                     {
-                        var resolution = new[] { "Converted", "NotConverted", "Audio" };
-                        var v = resolution[result];
-                        var path = Downloader.DL.GetPath(true, v, $"{videoId}.mp4");
+                        var folders = new[] { "Converted", "NotConverted", "Audio" };
+                        var path = Downloader.DL.GetPath(true, folders[result], $"{videoId}.mp4");
                         rp.AddHeader("Content-Disposition", GetVideoContentDisposition(videoId.Value).ToString());
                         rp.AsFile(rq, path);
                     }
@@ -385,8 +384,7 @@ namespace youtube_downloader
         public static System.Net.Mime.ContentDisposition GetVideoContentDisposition(string id)
         {
             var cd = new System.Net.Mime.ContentDisposition();
-            string filename = GetVideoName(id);
-            cd.FileName = filename;
+            cd.FileName = GetVideoName(id);
             return cd;
 
         }
