@@ -18,20 +18,15 @@ namespace youtube_downloader.Server.Models
             switch (Type)
             {
                 case InfoType.Video:
-                    var videoId = (VideoId)Id; 
-                    return new InfomationQueueItem(videoId, Resolution, download);
+                    return new InfomationQueueItem((VideoId)Id, Resolution, download);
                 case InfoType.Playlist:
-                    var playlistId = (PlaylistId)Id;
-                    return new InfomationQueueItem(playlistId, Resolution, download);
+                    return new InfomationQueueItem((PlaylistId)Id, Resolution, download);
                 case InfoType.Channel:
-                    var channelId = (ChannelId)Id;
-                    return new InfomationQueueItem(channelId, Resolution, download);
+                    return new InfomationQueueItem((ChannelId)Id, Resolution, download);
                 case InfoType.User:
-                    var userName = (UserName)Id;
-                    return new InfomationQueueItem(userName, Resolution, download);
+                    return new InfomationQueueItem((UserName)Id, Resolution, download);
                 case InfoType.ClosedCaptions:
-                    var ccVideoId = (VideoId)Id;
-                    return new InfomationQueueItem(ccVideoId);
+                    return new InfomationQueueItem((VideoId)Id);
                 default:
                     return null;
             }
