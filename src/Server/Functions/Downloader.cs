@@ -46,9 +46,7 @@ namespace youtube_downloader.Server.Functions
                 handler.CookieContainer.Add(cookieCollection);
             }
             Http = new HttpClient(handler);
-            var yt = new YoutubeClient(Http);
-
-            return yt;
+            return new YoutubeClient(Http);
         }
 
         internal static VideoDownloadProgress GetProgress()
@@ -104,7 +102,7 @@ namespace youtube_downloader.Server.Functions
             }
         }
 
-        internal static void ModQueue2(string mvto, string index)
+        internal static void ModQueue2(string mvto, string id)
         {
             try
             {
@@ -113,7 +111,7 @@ namespace youtube_downloader.Server.Functions
                     int idx = -1;
                     for (int i = 0; i != DL.Queue.Count; ++i)
                     {
-                        if (DL.Queue[i].Video.Id == index)
+                        if (DL.Queue[i].Video.Id == id)
                         {
                             idx = i;
                             break;
@@ -270,12 +268,12 @@ namespace youtube_downloader.Server.Functions
             }
            
         }
-        public static void DownloadItems(List<IDResolutionTypeTriplet> id)
+        public static void DownloadItems(List<IDResolutionTypeTriplet> items)
         {
             var lst = new List<InfomationQueueItem>();
-                foreach(var i in id)
+                foreach(var item in items)
                 {
-                    var q = i.ToInfomationQueueItem(true);
+                    var q = item.ToInfomationQueueItem(true);
                     if (q != null)
                         lst.Add(q);
                 }
@@ -286,26 +284,26 @@ namespace youtube_downloader.Server.Functions
         internal static void DownloadUserOnly(string id)
         {
             
-            var chid = YoutubeExplode.Channels.UserName.TryParse(id);
-            if (chid != null)
+            var userName = YoutubeExplode.Channels.UserName.TryParse(id);
+            if (userName != null)
             {
-                var e = new InfomationQueueItem(chid.Value, Resolution.NoConvert, false);
+                var e = new InfomationQueueItem(userName.Value, Resolution.NoConvert, false);
                 lock (DL.infoQueue)
                     DL.infoQueue.Insert(0, e);
             }
         }
-        public bool Continue(string v)
+        public bool Continue(string path)
         {
-            if (System.IO.File.Exists(v))
+            if (System.IO.File.Exists(path))
             {
-                using (var f = System.IO.File.OpenRead(v))
+                using (var f = System.IO.File.OpenRead(path))
                 {
                 return f.Length == 0;
                     }
             }else return true;
 
         }
-        string gStorageLocation()
+        string GetStorageLocation()
         {
             if (System.IO.File.Exists("loc.txt"))
             {
@@ -326,7 +324,7 @@ namespace youtube_downloader.Server.Functions
 
             return Environment.CurrentDirectory;
         }
-        public string StorageLocation { get => gStorageLocation(); }
+        public string StorageLocation { get => GetStorageLocation(); }
 
         void _DownloadVideos(SavedVideoObject[] items)
         {
@@ -733,9 +731,9 @@ namespace youtube_downloader.Server.Functions
                     DL.infoQueue.Insert(0, g);
             }
         }
-        public static void DownloadVideo(string v)
+        public static void DownloadVideo(string id)
         {
-            DownloadVideo(v,Resolution.NoConvert);
+            DownloadVideo(id,Resolution.NoConvert);
         }
         public static void DownloadCaptions(string id)
         {
@@ -793,10 +791,10 @@ namespace youtube_downloader.Server.Functions
 
         public static void DownloadUser(string name, Resolution res)
         {
-            var chid = YoutubeExplode.Channels.UserName.TryParse(name);
-            if (chid != null)
+            var userName = YoutubeExplode.Channels.UserName.TryParse(name);
+            if (userName != null)
             {
-                var e = new InfomationQueueItem(chid.Value,res,true);
+                var e = new InfomationQueueItem(userName.Value,res,true);
                 lock (DL.infoQueue)
                     DL.infoQueue.Insert(0, e);
             }
