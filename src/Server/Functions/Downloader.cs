@@ -389,25 +389,25 @@ namespace youtube_downloader.Server.Functions
                                         long? size = resp.Content.Headers.ContentLength;
                                         Uri uri = new Uri(elem.Video.Id);
                                         var path = uri.AbsolutePath;
-                                        string ext = "file.bin";
+                                        string fileName = "file.bin";
                                         if (path.Contains("/"))
                                         {
-                                            ext = path.Substring(path.LastIndexOf('/') + 1);
+                                            fileName = path.Substring(path.LastIndexOf('/') + 1);
                                         }
                                         if (resp.Content.Headers.Contains("Content-Disposition"))
                                         {
-                                            ext = resp.Content.Headers.ContentDisposition.FileName;
+                                            fileName = resp.Content.Headers.ContentDisposition.FileName;
                                         }
-                                        ext = System.IO.Path.GetFileName(ext);
-                                        if (string.IsNullOrEmpty(ext) || ext == "." || ext == "..")
+                                        fileName = System.IO.Path.GetFileName(fileName);
+                                        if (string.IsNullOrEmpty(fileName) || fileName == "." || fileName == "..")
                                         {
-                                            ext = "file.bin";
+                                            fileName = "file.bin";
                                         }
                                         int i = 1;
-                                        P.Saved.Title = ext;
-                                        ext = GetPath(true, "Download", ext);
-                                        var d = ext;
-                                        while (FileExists(ext, ref d, ref i))
+                                        P.Saved.Title = fileName;
+                                        fileName = GetPath(true, "Download", fileName);
+                                        var destination = fileName;
+                                        while (FileExists(fileName, ref destination, ref i))
                                         {
                                             
                                         }
@@ -428,7 +428,7 @@ namespace youtube_downloader.Server.Functions
 
                                         int interval = 5, n = 0;
                                         using (System.IO.Stream stream = await resp.Content.ReadAsStreamAsync())
-                                        using (var f = System.IO.File.Create(d))
+                                        using (var f = System.IO.File.Create(destination))
                                         {
                                             do
                                             {
@@ -446,17 +446,14 @@ namespace youtube_downloader.Server.Functions
                                         }
                                     }else { 
                         ServerSentEventItem.PushEvent("start_dl_vid", P);
-                        Resolution res;
-                        res = elem.Resolution;
-						
-                        switch (res)
+                        switch (elem.Resolution)
                         {
                             case Resolution.Convert:
                                 var videoOnlyFile = GetPath(true, "Converted", elem.Video.Id + "-vidonly.bkp");
                                 var audioTempFile = GetPath(true, "Audio", elem.Video.Id + "incomplete.mp4");
                                 var audioTempFile2 = GetPath(true, "Audio", elem.Video.Id + ".mp4");
                                 var vidTempMuxed = GetPath(true, "Converted", elem.Video.Id + ".mp4");
-                                var audioTempMuxed = GetPath(true, "Converted", "conv.mkv");
+                                var muxTempFile = GetPath(true, "Converted", "conv.mkv");
                                 if (Continue(vidTempMuxed))
                                 {
                                     var streamManifest = await ytc.Videos.Streams.GetManifestAsync(elem.Video.Id);
@@ -486,8 +483,7 @@ namespace youtube_downloader.Server.Functions
                                         }
                                         while (bytesRead > 0);
                                     }
-                                    IProgress<double> ad = prog.Video;
-                                    ad.Report(1);
+                                    prog.Video.Report(1);
                                     if (Continue(audioTempFile2))
                                     {
                                         using (var dl = System.IO.File.Open(audioTempFile, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite))
@@ -514,10 +510,9 @@ namespace youtube_downloader.Server.Functions
                                         }
                                         System.IO.File.Move(audioTempFile, audioTempFile2);
                                     }
-                                    IProgress<double> vd = prog.Audio;
-                                    vd.Report(1);
-                                    ffmpeg.mux(videoOnlyFile, audioTempFile2, audioTempMuxed);
-                                    System.IO.File.Move(audioTempMuxed, vidTempMuxed);
+                                    prog.Audio.Report(1);
+                                    ffmpeg.mux(videoOnlyFile, audioTempFile2, muxTempFile);
+                                    System.IO.File.Move(muxTempFile, vidTempMuxed);
                                 }
                                 break;
                             case Resolution.NoConvert:
@@ -594,13 +589,12 @@ namespace youtube_downloader.Server.Functions
                                 break;
                                 }
                         ServerSentEventItem.PushEvent("done", elem.Video);
-                        ffmpeg.on_video_done(elem.Video.Id, (int)elem.Resolution);
+                        ffmpeg.on_video_done(elem.Video.Id, elem.Resolution);
                                     }
                     }
                     catch (Exception ex)
                     {
-                            Exception e = ex;
-                        Console.WriteLine(e.Message);
+                        Console.WriteLine(ex.Message);
                             }
 
                 }

@@ -31,9 +31,9 @@ namespace SeltezoYoutubeDownloader.Server.Functions
             run("-i", url, "-frames:v", "1", path);
         }
 
-        public static void on_video_done(string id, int res)
+        public static void on_video_done(string id, Resolution res)
         {
-            Console.WriteLine("Done: " + id + " (" + (Resolution)res + ")");
+            Console.WriteLine("Done: " + id + " (" + res + ")");
         }
     }
 }
