@@ -464,10 +464,10 @@ namespace youtube_downloader.Server.Functions
                                     using (var dl = System.IO.File.Open(videoOnlyFile, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite))
                                     using (System.IO.Stream stream = await ytc.Videos.Streams.GetAsync(videoStreamInfo))
                                     {
-                                        var file = stream.Length;
+                                        var totalsz = stream.Length;
                                         var vsz = dl.Length;
                                         IProgress<double> dd = prog.Video;
-                                        if (vsz >= file)
+                                        if (vsz >= totalsz)
                                             dd.Report(1);
                                         stream.Seek(dl.Length, System.IO.SeekOrigin.Begin);
                                         dl.Seek(dl.Length, System.IO.SeekOrigin.Begin);
@@ -478,7 +478,7 @@ namespace youtube_downloader.Server.Functions
                                             bytesRead = stream.Read(array, 0, array.Length);
                                             dl.Write(array, 0, bytesRead);
                                             vsz += bytesRead;
-                                            var pc = (double)vsz / file;
+                                            var pc = (double)vsz / totalsz;
                                             dd.Report(pc);
                                         }
                                         while (bytesRead > 0);
@@ -489,10 +489,10 @@ namespace youtube_downloader.Server.Functions
                                         using (var dl = System.IO.File.Open(audioTempFile, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite))
                                         using (var stream = await ytc.Videos.Streams.GetAsync(streamInfo))
                                         {
-                                            var file = stream.Length;
+                                            var totalsz = stream.Length;
                                             var vsz = dl.Length;
                                             IProgress<double> dd = prog.Audio;
-                                            if (vsz >= file)
+                                            if (vsz >= totalsz)
                                                 dd.Report(1);
                                             stream.Seek(dl.Length, System.IO.SeekOrigin.Begin);
                                             dl.Seek(dl.Length, System.IO.SeekOrigin.Begin);
@@ -503,7 +503,7 @@ namespace youtube_downloader.Server.Functions
                                                 bytesRead = stream.Read(array, 0, array.Length);
                                                 dl.Write(array, 0, bytesRead);
                                                 vsz += bytesRead;
-                                                var pc = (double)vsz / file;
+                                                var pc = (double)vsz / totalsz;
                                                 dd.Report(pc);
                                             }
                                             while (bytesRead > 0);
